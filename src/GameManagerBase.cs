@@ -5,11 +5,9 @@ using System.Linq;
 using DarkTonic.MasterAudio;
 using DG.Tweening;
 using HedgehogTeam.EasyTouch;
-using Brinonor.OilHunt2.Achievements;
 using Brinonor.OilHunt2.Tutorial;
 using UniRx;
 using UnityEngine;
-using UnityEngine.Analytics;
 using UnityEngine.SceneManagement;
 using Gesture = HedgehogTeam.EasyTouch.Gesture;
 
@@ -517,7 +515,7 @@ namespace Brinonor.OilHunt2 {
             playGameOverSound = true;
             GamePhase nextPhase = GamePhase.OilRun;
             while( !exitLoop && !cancel.IsCancellationRequested ) {
-                UniRx.IObservable<GamePhase> digStep = null;
+                IObservable<GamePhase> digStep = null;
                 switch( nextPhase ) {
                     case GamePhase.OilRun:
                         Phase = GamePhase.OilRun;

@@ -981,10 +981,14 @@ namespace UnityEngine {
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
 
         public static T Load<T>( string path ) where T : Object {
-            var key = typeof( T ).FullName + ":" + path;
+            return (T)Load( path, typeof( T ) );
+        }
+
+        public static Object Load( string path, Type type ) {
+            var key = type.FullName + ":" + path;
             Object asset;
             if( loaded.TryGetValue( key, out asset ) ) {
-                return (T)asset;
+                return asset;
             }
             var full = Path.Combine( AppContext.BaseDirectory, "Resources", path );
             var dir = Path.GetDirectoryName( full );
@@ -992,21 +996,24 @@ namespace UnityEngine {
             if( file == null ) {
                 return null;
             }
-            if( typeof( T ) == typeof( TextAsset ) ) {
+            if( type == typeof( TextAsset ) ) {
                 asset = new TextAsset( File.ReadAllText( file ) );
             }
             else {
                 using( var json = JsonDocument.Parse( File.ReadAllText( file ) ) ) {
-                    asset = (Object)SerializedData.Read( json.RootElement, typeof( T ) );
+                    asset = (Object)SerializedData.Read( json.RootElement, type );
                 }
             }
             asset.name = Path.GetFileName( path );
             loaded[ key ] = asset;
-            return (T)asset;
+            return asset;
         }
     }
 
-    /// <summary>Fills objects as Unity's serializer does: public and [SerializeField] fields, nested types inline.</summary>
+    /// <summary>
+    /// Fills objects as Unity's serializer does: public and [SerializeField] fields, nested types inline;
+    /// a string in place of an asset is its path under Resources.
+    /// </summary>
     static class SerializedData {
         internal static object Read( JsonElement e, Type t ) {
             if( e.ValueKind == JsonValueKind.Null || typeof( Component ).IsAssignableFrom( t ) || t == typeof( GameObject ) ) {
@@ -1014,6 +1021,9 @@ namespace UnityEngine {
             }
             if( t == typeof( string ) ) {
                 return e.GetString();
+            }
+            if( e.ValueKind == JsonValueKind.String && typeof( Object ).IsAssignableFrom( t ) ) {
+                return Resources.Load( e.GetString(), t );
             }
             if( t == typeof( bool ) ) {
                 return e.GetBoolean();

@@ -37,7 +37,7 @@ namespace Brinonor.OilHunt2.Store
 					buttonPurchase.interactable = false;
 					return;
 				}
-				product = store.Products[ 3 ];
+				product = store.Products[ productId ];
 				var metadata = product.metadata;
 				var priceString = metadata.localizedPriceString;
 				// Falls back to a culture-formatted price when the label's font lacks a glyph in

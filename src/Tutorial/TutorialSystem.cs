@@ -428,7 +428,7 @@ namespace Brinonor.OilHunt2.Tutorial {
                 // For the rest of the level, every dig is watched with a null observer, so only
                 // the pipe fade on a miss has any effect.
                 while (gameMgr.GameRunning) {
-                    if (gameMgr.Phase == GameManagerBase.GamePhase.Dig) {
+                    if (gameMgr.Phase == GameManagerBase.GamePhase.OilDig) {
                         yield return Observable.FromCoroutine(() => OilDigPhase(null, gameMgr)).ToYieldInstruction();
                     } else {
                         yield return null;
@@ -611,7 +611,7 @@ namespace Brinonor.OilHunt2.Tutorial {
         IEnumerator OilDigPhase(IObserver<OilCaveData> observer, GameManagerBase gameMgr) {
 
             // the phase should be pre-dig
-            while(gameMgr.Phase != GameManagerBase.GamePhase.Dig) {
+            while(gameMgr.Phase != GameManagerBase.GamePhase.OilDig) {
                 yield return null;
             }
 
@@ -644,7 +644,7 @@ namespace Brinonor.OilHunt2.Tutorial {
                 observer.OnNext(oilCave);
             }
 
-            while (gameMgr.Phase == GameManagerBase.GamePhase.Dig) {
+            while (gameMgr.Phase == GameManagerBase.GamePhase.OilDig) {
                 // the game will transition out of the dig phase
                 yield return null;
             }
