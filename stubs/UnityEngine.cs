@@ -473,6 +473,7 @@ namespace UnityEngine {
         readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         float resumeTime;
+        int ranFrame = -1;
         Coroutine waitFor;
         internal bool done;
 
@@ -489,7 +490,8 @@ namespace UnityEngine {
                 done = true;
                 return;
             }
-            if( (waitFor != null && !waitFor.done) || Time.time < resumeTime ) {
+            // A coroutine that ran this frame, as one just started does, waits for the next.
+            if( (waitFor != null && !waitFor.done) || Time.time < resumeTime || ranFrame == Time.frameCount ) {
                 return;
             }
             Run();
@@ -497,6 +499,7 @@ namespace UnityEngine {
 
         internal void Run() {
             waitFor = null;
+            ranFrame = Time.frameCount;
             while( stack.Count > 0 ) {
                 var top = stack.Peek();
                 bool more;
