@@ -1,3 +1,4 @@
+using Brinonor.OilHunt2;
 using System;
 using System.Globalization;
 using System.Linq;
@@ -7,7 +8,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
-namespace Brinonor.OilHunt2.Example {
+namespace Example {
 
     /// <summary>
     /// Runs the typed commands as a player's hands would: keys, touches, presses and clicks, each over

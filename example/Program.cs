@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace Brinonor.OilHunt2.Example {
+namespace Example {
 
     public static class Program {
 

@@ -1,3 +1,4 @@
+using Brinonor.OilHunt2;
 using System;
 using System.Reflection;
 using Brinonor.OilHunt2.Store;
@@ -10,7 +11,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityToolbag.TextSource;
 
-namespace Brinonor.OilHunt2.Example {
+namespace Example {
 
     /// <summary>
     /// What the editor would hold: the scenes StartMenu and Game with their serialized fields and

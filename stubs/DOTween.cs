@@ -15,8 +15,6 @@ namespace DG.Tweening {
     public enum Ease {
         Unset,
         Linear,
-        InQuad,
-        OutQuad,
         InOutQuad
     }
 
@@ -73,8 +71,8 @@ namespace DG.Tweening {
             }
             switch( ease ) {
                 case Ease.Linear: return p;
-                case Ease.InQuad: return p * p;
                 case Ease.InOutQuad: return p < 0.5f ? 2f * p * p : 1f - 2f * (1f - p) * (1f - p);
+                // Unset eases out, as DOTween's default does.
                 default: return 1f - (1f - p) * (1f - p);
             }
         }

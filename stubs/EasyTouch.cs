@@ -6,7 +6,6 @@ using UnityEngine;
 namespace HedgehogTeam.EasyTouch {
 
     public class Gesture {
-        public int fingerIndex;
         public Vector2 position;
         /// <summary>Seconds since the touch began.</summary>
         public float actionTime;
@@ -46,7 +45,7 @@ namespace HedgehogTeam.EasyTouch {
             foreach( var touch in Input.touches ) {
                 Gesture gesture;
                 if( touch.phase == TouchPhase.Began ) {
-                    gestures[ touch.fingerId ] = gesture = new Gesture { fingerIndex = touch.fingerId, position = touch.position };
+                    gestures[ touch.fingerId ] = gesture = new Gesture { position = touch.position };
                     if( touchStart != null ) {
                         touchStart( gesture );
                     }

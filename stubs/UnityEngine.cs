@@ -257,9 +257,6 @@ namespace UnityEngine {
         public Transform transform { get; private set; }
         public int layer;
 
-        public GameObject() : this( "New Game Object" ) {
-        }
-
         public GameObject( string name, params Type[] types ) {
             this.name = name;
             var transformType = types.FirstOrDefault( t => typeof( Transform ).IsAssignableFrom( t ) ) ?? typeof( Transform );
@@ -275,7 +272,6 @@ namespace UnityEngine {
             Engine.objects.Add( this );
         }
 
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return active; } }
         public bool activeInHierarchy {
             get { return active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
@@ -340,7 +336,7 @@ namespace UnityEngine {
                 map[ c ] = cc;
             }
             copy.transform = (Transform)map[ transform ];
-            copy.transform.parent = parent;
+            copy.transform.SetParent( parent, false );
             foreach( var child in transform.children ) {
                 child.gameObject.CloneTree( copy.transform, map );
             }
@@ -536,7 +532,7 @@ namespace UnityEngine {
         }
     }
 
-    public class Transform : Component, IEnumerable {
+    public class Transform : Component {
         Transform parentTransform;
         internal List<Transform> children = new List<Transform>();
 
@@ -550,7 +546,6 @@ namespace UnityEngine {
         }
 
         public Transform root { get { return parentTransform == null ? this : parentTransform.root; } }
-        public int childCount { get { return children.Count; } }
 
         public Vector3 position {
             get { return parentTransform == null ? localPosition : parentTransform.position + localPosition; }
@@ -582,14 +577,6 @@ namespace UnityEngine {
             }
         }
 
-        public Transform GetChild( int index ) {
-            return children[ index ];
-        }
-
-        public IEnumerator GetEnumerator() {
-            return children.ToList().GetEnumerator();
-        }
-
         internal override void ResetCopy() {
             children = new List<Transform>();
             parentTransform = null;
@@ -611,17 +598,13 @@ namespace UnityEngine {
         public static Vector2 one { get { return new Vector2( 1, 1 ); } }
         public static Vector2 up { get { return new Vector2( 0, 1 ); } }
         public static Vector2 down { get { return new Vector2( 0, -1 ); } }
-        public static Vector2 left { get { return new Vector2( -1, 0 ); } }
-        public static Vector2 right { get { return new Vector2( 1, 0 ); } }
 
         public float magnitude { get { return (float)Math.Sqrt( x * x + y * y ); } }
         public Vector2 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
 
         public static Vector2 operator +( Vector2 a, Vector2 b ) { return new Vector2( a.x + b.x, a.y + b.y ); }
         public static Vector2 operator -( Vector2 a, Vector2 b ) { return new Vector2( a.x - b.x, a.y - b.y ); }
-        public static Vector2 operator -( Vector2 a ) { return new Vector2( -a.x, -a.y ); }
         public static Vector2 operator *( Vector2 a, float d ) { return new Vector2( a.x * d, a.y * d ); }
-        public static Vector2 operator *( float d, Vector2 a ) { return a * d; }
         public static Vector2 operator /( Vector2 a, float d ) { return new Vector2( a.x / d, a.y / d ); }
         public static bool operator ==( Vector2 a, Vector2 b ) { return a.x == b.x && a.y == b.y; }
         public static bool operator !=( Vector2 a, Vector2 b ) { return !(a == b); }
@@ -630,7 +613,6 @@ namespace UnityEngine {
 
         public override bool Equals( object other ) { return other is Vector2 v && v == this; }
         public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2); }
-        public override string ToString() { return string.Format( "({0:F2}, {1:F2})", x, y ); }
     }
 
     public struct Vector3 {
@@ -647,28 +629,17 @@ namespace UnityEngine {
 
         public static Vector3 zero { get { return new Vector3( 0, 0, 0 ); } }
         public static Vector3 one { get { return new Vector3( 1, 1, 1 ); } }
-        public static Vector3 up { get { return new Vector3( 0, 1, 0 ); } }
-        public static Vector3 down { get { return new Vector3( 0, -1, 0 ); } }
         public static Vector3 left { get { return new Vector3( -1, 0, 0 ); } }
         public static Vector3 right { get { return new Vector3( 1, 0, 0 ); } }
 
-        public float magnitude { get { return (float)Math.Sqrt( x * x + y * y + z * z ); } }
-
-        public static float Distance( Vector3 a, Vector3 b ) { return (a - b).magnitude; }
-        public static Vector3 Lerp( Vector3 a, Vector3 b, float t ) { t = Mathf.Clamp01( t ); return a + (b - a) * t; }
-
         public static Vector3 operator +( Vector3 a, Vector3 b ) { return new Vector3( a.x + b.x, a.y + b.y, a.z + b.z ); }
         public static Vector3 operator -( Vector3 a, Vector3 b ) { return new Vector3( a.x - b.x, a.y - b.y, a.z - b.z ); }
-        public static Vector3 operator -( Vector3 a ) { return new Vector3( -a.x, -a.y, -a.z ); }
         public static Vector3 operator *( Vector3 a, float d ) { return new Vector3( a.x * d, a.y * d, a.z * d ); }
-        public static Vector3 operator *( float d, Vector3 a ) { return a * d; }
-        public static Vector3 operator /( Vector3 a, float d ) { return new Vector3( a.x / d, a.y / d, a.z / d ); }
         public static bool operator ==( Vector3 a, Vector3 b ) { return a.x == b.x && a.y == b.y && a.z == b.z; }
         public static bool operator !=( Vector3 a, Vector3 b ) { return !(a == b); }
 
         public override bool Equals( object other ) { return other is Vector3 v && v == this; }
         public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2); }
-        public override string ToString() { return string.Format( "({0:F2}, {1:F2}, {2:F2})", x, y, z ); }
     }
 
     /// <summary>A rotation about z only, as a 2D game uses it.</summary>
@@ -711,8 +682,6 @@ namespace UnityEngine {
         public static int Clamp( int value, int min, int max ) { return value < min ? min : value > max ? max : value; }
         public static float Clamp01( float value ) { return Clamp( value, 0f, 1f ); }
         public static float Lerp( float a, float b, float t ) { return a + (b - a) * Clamp01( t ); }
-        public static float Sin( float f ) { return (float)Math.Sin( f ); }
-        public static float Cos( float f ) { return (float)Math.Cos( f ); }
         public static int CeilToInt( float f ) { return (int)Math.Ceiling( f ); }
 
         public static float MoveTowards( float current, float target, float maxDelta ) {
@@ -749,10 +718,6 @@ namespace UnityEngine {
 
         public static float Range( float min, float max ) {
             return min + (float)random.NextDouble() * (max - min);
-        }
-
-        public static int Range( int min, int max ) {
-            return max <= min ? min : random.Next( min, max );
         }
     }
 
@@ -839,7 +804,6 @@ namespace UnityEngine {
         static Touch[] frameTouches = new Touch[ 0 ];
 
         public static bool touchPressureSupported { get { return false; } }
-        public static int touchCount { get { return frameTouches.Length; } }
         public static Touch[] touches { get { return frameTouches.ToArray(); } }
 
         public static bool GetKey( KeyCode key ) { return current.Contains( key ); }
@@ -1070,7 +1034,6 @@ namespace UnityEngine {
     public class SpriteRenderer : Behaviour {
         public Sprite sprite;
         public Color color = Color.white;
-        public bool flipX;
     }
 
     public class Material : Object {
@@ -1089,24 +1052,12 @@ namespace UnityEngine {
     [Serializable]
     public struct Keyframe {
         public float time, value;
-
-        public Keyframe( float time, float value ) {
-            this.time = time;
-            this.value = value;
-        }
     }
 
     /// <summary>Linear between keys, held flat past the ends.</summary>
     [Serializable]
     public class AnimationCurve {
         public Keyframe[] keys = new Keyframe[ 0 ];
-
-        public AnimationCurve() {
-        }
-
-        public AnimationCurve( params Keyframe[] keys ) {
-            this.keys = keys;
-        }
 
         public float Evaluate( float time ) {
             if( keys.Length == 0 ) {
@@ -1182,7 +1133,6 @@ namespace UnityEngine {
     public struct RaycastHit2D {
         public Collider2D collider;
         public Vector2 point;
-        public float distance;
     }
 
     public static class Physics2D {
@@ -1203,7 +1153,7 @@ namespace UnityEngine {
                 if( Slab( origin.x, dir.x, b.min.x, b.max.x, ref tMin, ref tMax )
                     && Slab( origin.y, dir.y, b.min.y, b.max.y, ref tMin, ref tMax ) && tMin < bestT ) {
                     bestT = tMin;
-                    best = new RaycastHit2D { collider = box, point = origin + dir * tMin, distance = tMin };
+                    best = new RaycastHit2D { collider = box, point = origin + dir * tMin };
                 }
             }
             return best;
@@ -1354,10 +1304,6 @@ namespace UnityEngine.Events {
             listeners.Add( call );
         }
 
-        public void RemoveListener( UnityAction call ) {
-            listeners.Remove( call );
-        }
-
         public void RemoveAllListeners() {
             listeners.Clear();
         }
@@ -1390,7 +1336,6 @@ namespace UnityEngine.UI {
 namespace UnityEngine.EventSystems {
 
     public class PointerEventData {
-        public Vector2 position;
     }
 
     public interface IEventSystemHandler {

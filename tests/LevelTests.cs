@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using GamePhase = Brinonor.OilHunt2.GameManagerBase.GamePhase;
 
-namespace Brinonor.OilHunt2.Tests {
+namespace Tests {
 
     public class LevelTests {
 
@@ -29,7 +29,15 @@ namespace Brinonor.OilHunt2.Tests {
         public void RunningOutOfEnergyAwayFromACaveLoses() {
             World.Start( StartMenu.GameScene );
             World.RunUntil( () => World.Game.GameRunning, 10 );
-            World.HoldUntil( KeyCode.RightArrow, () => !World.Game.GameRunning, 900 );
+            var player = World.Game.Player;
+            // Once the braking distance passes what the energy left can carry, away from a cave, the
+            // player is exhausted: the legs give way and the speed runs down whatever the input.
+            Assert.True( World.HoldUntil( KeyCode.RightArrow, () => player.IsAnimPlaying( 1, "exhausted_forward" ), 700 ) );
+            Assert.True( World.Game.PlayerEnergy.Value < 20f );
+            float speed = player.MoveSpeed;
+            World.Run( "key LEFT 10" );
+            Assert.InRange( player.MoveSpeed, 0.5f, speed );
+            Assert.True( World.RunUntil( () => !World.Game.GameRunning, 600 ) );
 
             Assert.Equal( GamePhase.GameOver, World.Game.Phase );
             Assert.False( World.Game.OverCave );

@@ -1,8 +1,9 @@
+using Brinonor.OilHunt2;
 using UnityEngine;
 using Xunit;
 using GamePhase = Brinonor.OilHunt2.GameManagerBase.GamePhase;
 
-namespace Brinonor.OilHunt2.Tests {
+namespace Tests {
 
     public class SessionTests {
 

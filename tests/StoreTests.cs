@@ -1,3 +1,4 @@
+using Brinonor.OilHunt2;
 using System.Reflection;
 using Brinonor.OilHunt2.Store;
 using TMPro;
@@ -6,7 +7,7 @@ using UnityEngine.Purchasing;
 using UnityEngine.UI;
 using Xunit;
 
-namespace Brinonor.OilHunt2.Tests {
+namespace Tests {
 
     public class StoreTests {
 

@@ -1,7 +1,8 @@
+using Brinonor.OilHunt2;
 using UnityEngine;
 using Xunit;
 
-namespace Brinonor.OilHunt2.Tests {
+namespace Tests {
 
     public class TouchTests {
 

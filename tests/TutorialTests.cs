@@ -1,3 +1,4 @@
+using Brinonor.OilHunt2;
 using System.IO;
 using System.Reflection;
 using Brinonor.OilHunt2.Tutorial;
@@ -5,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using GamePhase = Brinonor.OilHunt2.GameManagerBase.GamePhase;
 
-namespace Brinonor.OilHunt2.Tests {
+namespace Tests {
 
     public class TutorialTests {
 

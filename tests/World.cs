@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Brinonor.OilHunt2;
-using Brinonor.OilHunt2.Example;
+using Example;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
 
-namespace Brinonor.OilHunt2.Tests {
+namespace Tests {
 
     /// <summary>
     /// Starts the game as the host does, each time in an emptied world with its own save folder.
@@ -29,7 +29,7 @@ namespace Brinonor.OilHunt2.Tests {
         public static string Screen { get { return Host.State(); } }
 
         public static void Start( string scene, bool tutorialDone = true ) {
-            var dir = Path.Combine( Path.GetTempPath(), "oilhunt-tests", Guid.NewGuid().ToString( "N" ) );
+            var dir = Path.Combine( Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString( "N" ) );
             Environment.SetEnvironmentVariable( "PERSISTENT_DATA_PATH", dir );
             if( tutorialDone ) {
                 Directory.CreateDirectory( dir );
