@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace Brinonor.OilHunt2 {
 
     /// <summary>

@@ -1,6 +1,5 @@
 // Stand-in for UnityToolbag's TextSource: texts come from the table in Resources/TextSource.json
 // ({"language": culture name, "texts": {id: text}}); an unknown id gives the id back.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.Json;

@@ -8,7 +8,7 @@ namespace Brinonor.OilHunt2 {
     /// </summary>
     public class OilCaveView : MonoBehaviour {
 
-        [SerializeField] protected float shownLevel;
+        float shownLevel;
 
         public Bounds Bounds { get { return GetComponent<BoxCollider2D>().bounds; } }
         public float OilLevelWorld { get { return Bounds.min.y + shownLevel * Bounds.size.y; } }

@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace Brinonor.OilHunt2 {
 
     /// <summary>
@@ -5,7 +7,7 @@ namespace Brinonor.OilHunt2 {
     /// </summary>
     public class UIPause : UIPanel {
 
-        [UnityEngine.SerializeField] protected GameManagerBase game;
+        [SerializeField] protected GameManagerBase game;
 
         public void Pause() {
             game.SetGamePaused( true );
