@@ -1,5 +1,6 @@
 using Brinonor.OilHunt2;
 using System.Reflection;
+using Brinonor.AlnoLin.Store;
 using Brinonor.OilHunt2.Store;
 using TMPro;
 using UnityEngine;
@@ -23,7 +24,7 @@ namespace Tests {
             Assert.Contains( "text: Price: 2.99 GBP", World.Screen );
             World.Run( "click BtnPurchase" );
             Assert.True( World.Logged( "Purchase of no_ads asked" ) );
-            Assert.True( World.Logged( "Purchase failed: no_ads was not paid" ) );
+            Assert.True( World.Logged( "Purchase failed: no_ads, PaymentDeclined" ) );
         }
 
         [Fact]
@@ -39,7 +40,10 @@ namespace Tests {
         [Fact]
         public void AStoreThatIsNotInitializedDisablesThePurchase() {
             World.Start( "StartMenu" );
-            AppManager.Instance.Store.Initialize( null );
+            var store = new StoreManager();
+            store.OnInitializeFailed( InitializationFailureReason.PurchasingUnavailable );
+            Assert.True( World.Logged( "Store initialization failed: PurchasingUnavailable" ) );
+            typeof( AppManager ).GetProperty( "Store" ).SetValue( AppManager.Instance, store );
             OpenStore();
             Assert.False( Example.Host.Click( "BtnPurchase" ) );
             Assert.False( World.Logged( "Purchase" ) );
@@ -67,9 +71,8 @@ namespace Tests {
         [Fact]
         public void OnlyATestsOwnCallMakesThePurchaseAnsweredPaid() {
             World.Start( "StartMenu" );
-            var appStore = StandInAppStore.Connect();
-            appStore.AnswerPaidForTest();
-            AppManager.Instance.Store.Initialize( appStore );
+            var controller = typeof( StoreManager ).GetField( "controller", BindingFlags.Instance | BindingFlags.NonPublic );
+            ( (StandInAppStore)controller.GetValue( AppManager.Instance.Store ) ).AnswerPaidForTest();
             OpenStore();
             World.Run( "click BtnPurchase" );
             Assert.True( World.Logged( "Purchase complete: no_ads" ) );

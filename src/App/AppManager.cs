@@ -6,7 +6,6 @@ using Brinonor.OilHunt2.Tutorial;
 using DG.Tweening;
 using GameAnalyticsSDK;
 using UnityEngine;
-using UnityEngine.Purchasing;
 using UnityEngine.SceneManagement;
 
 namespace Brinonor.OilHunt2 {
@@ -50,7 +49,7 @@ namespace Brinonor.OilHunt2 {
             PlayerData = new PlayerData();
             SaveManager = new SaveManager( Path.Combine( Application.persistentDataPath, SaveFileName ) );
             Store = new StoreManager();
-            Store.Initialize( StandInAppStore.Connect() );
+            Store.Initialize();
             SceneManager.sceneLoaded += HandleSceneLoaded;
         }
 

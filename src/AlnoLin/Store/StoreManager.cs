@@ -5,38 +5,47 @@ using UnityEngine.Purchasing;
 namespace Brinonor.AlnoLin.Store {
 
     /// <summary>
-    /// The app's side of the store: the products by id, and purchases asked of the app store.
+    /// The app's side of the store: the catalog's products by id, and purchases asked of the app store.
     /// </summary>
-    public class StoreManager {
+    public class StoreManager : IStoreListener {
 
-        StandInAppStore appStore;
+        IStoreController controller;
 
-        public bool IsInitialized { get { return appStore != null; } }
+        public bool IsInitialized { get { return controller != null; } }
         public Dictionary<string, Product> Products { get; protected set; }
 
-        /// <summary>A null app store, one that cannot be reached, leaves the store uninitialized.</summary>
-        public void Initialize( StandInAppStore store ) {
-            appStore = store;
-            Products = new Dictionary<string, Product>();
-            if( store != null ) {
-                foreach( var product in store.Products ) {
-                    Products[ product.definition.id ] = product;
-                }
+        public void Initialize() {
+            var builder = ConfigurationBuilder.Instance( StandardPurchasingModule.Instance() );
+            foreach( var item in ProductCatalog.LoadDefaultCatalog().allProducts ) {
+                builder.AddProduct( item.id, item.type );
             }
+            UnityPurchasing.Initialize( this, builder );
+        }
+
+        public void OnInitialized( IStoreController controller, IExtensionProvider extensions ) {
+            this.controller = controller;
+            Products = new Dictionary<string, Product>();
+            foreach( var product in controller.products.all ) {
+                Products[ product.definition.id ] = product;
+            }
+        }
+
+        public void OnInitializeFailed( InitializationFailureReason error ) {
+            Debug.Log( "Store initialization failed: " + error );
         }
 
         public void InitiatePurchase( Product product ) {
             Debug.Log( "Purchase of " + product.definition.id + " asked" );
-            appStore.Purchase( product, HandlePurchaseResult );
+            controller.InitiatePurchase( product );
         }
 
-        void HandlePurchaseResult( Product product, bool paid ) {
-            if( paid ) {
-                Debug.Log( "Purchase complete: " + product.definition.id );
-            }
-            else {
-                Debug.Log( "Purchase failed: " + product.definition.id + " was not paid" );
-            }
+        public PurchaseProcessingResult ProcessPurchase( PurchaseEventArgs e ) {
+            Debug.Log( "Purchase complete: " + e.purchasedProduct.definition.id );
+            return PurchaseProcessingResult.Complete;
+        }
+
+        public void OnPurchaseFailed( Product product, PurchaseFailureReason reason ) {
+            Debug.Log( "Purchase failed: " + product.definition.id + ", " + reason );
         }
     }
 }
