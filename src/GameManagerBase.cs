@@ -453,13 +453,10 @@ namespace Brinonor.OilHunt2 {
         protected virtual bool DoStartGameLoop { get { return true; } }
 
         protected IEnumerator GameLoop( CancellationToken cancel ) {
-            AnalyticsFireStart();
-
             GameRunning = false;
             GameLose = false;
 
-            // Subclasses can hold the loop here, for example until an intro finishes. Analytics
-            // start has already fired.
+            // Subclasses can hold the loop here, for example until an intro finishes.
             while( !DoStartGameLoop ) {
                 yield return null;
             }
@@ -475,6 +472,8 @@ namespace Brinonor.OilHunt2 {
 
             // Setup UI
             BuildGameWorld();
+            // Analytics start names the level that BuildGameWorld has just loaded.
+            AnalyticsFireStart();
             SetupAdLogic();
 
             UI.GameOver.gameObject.SetActive( false );
@@ -1067,11 +1066,12 @@ namespace Brinonor.OilHunt2 {
                 if( !inZone && run == null ) {
                     run = Observable.FromCoroutine<GamePhase>( OilRun ).Do( phase => {
 
-                        bool stillInZone = playerX < zoneLimits.x && playerX > zoneLimits.y;
+                        bool stillInZone = !(playerT.position.x < zoneLimits.x || playerT.position.x > zoneLimits.y);
 
-                        // A dig started from the nested run ends the catch early, clears the spray
-                        // and carries OilDig forward as the next phase.
-                        if( phase == GamePhase.OilDig || stillInZone ) {
+                        // A dig started from the nested run, or a run that ends away from the zone
+                        // (out of energy), ends the catch early, clears the spray and carries the
+                        // run's phase forward as the next phase.
+                        if( phase == GamePhase.OilDig || !stillInZone ) {
                             catchTimerCounter = 0f;
                             sprayCooldown = 0f;
                             nextPhase = phase;
@@ -1171,12 +1171,12 @@ namespace Brinonor.OilHunt2 {
 
             MasterAudio.PlaySound( sounds.oilSpraying );
             // The spraying sound stops as soon as the spawner stops, independent of this
-            // coroutine.
-            spawner.ObserveEveryValueChanged( s => s.Spawning ).TakeUntilDestroy( this ).Subscribe( b => {
+            // coroutine, and the watch ends there.
+            spawner.ObserveEveryValueChanged( s => s.Spawning ).Do( b => {
                 if( !b ) {
                     MasterAudio.StopAllOfSound( sounds.oilSpraying );
                 }
-            } );
+            } ).TakeWhile( b => b ).TakeUntilDestroy( this ).Subscribe();
 
             yield return new WaitForSeconds(
                 UnityEngine.Random.Range( catchSettings.startHoldTime.x, catchSettings.startHoldTime.y ) );
@@ -1213,7 +1213,7 @@ namespace Brinonor.OilHunt2 {
         }
 
         protected void PlayerTriggerEnter( Collider2D hitCollider ) {
-            if( (settings.oilCatch.oilParticleMask.value | hitCollider.gameObject.layer) == 0 ) {
+            if( (settings.oilCatch.oilParticleMask.value & (1 << hitCollider.gameObject.layer)) == 0 ) {
                 return;
             }
 
@@ -1278,7 +1278,7 @@ namespace Brinonor.OilHunt2 {
         protected IDisposable monsterDrinkSound;
 
         protected void PlayerTriggerExit( Collider2D hitCollider ) {
-            if( (settings.oilCatch.oilParticleMask.value | hitCollider.gameObject.layer) == 0 ) {
+            if( (settings.oilCatch.oilParticleMask.value & (1 << hitCollider.gameObject.layer)) == 0 ) {
                 return;
             }
 
@@ -1634,9 +1634,9 @@ namespace Brinonor.OilHunt2 {
             isStopping = Mathf.Abs( player.MoveSpeed ) >= 0.1f && !hasInput;
 
             if( hasInput ) {
-                // Input in the current direction of travel drives at moveSpeed. Input against it
-                // only brakes.
-                bool isFlipAround = (player.MoveSpeed > 0) == (inputDirection > 0);
+                // Input in the current direction of travel, or from a standstill, drives at
+                // moveSpeed. Input against it only brakes.
+                bool isFlipAround = player.MoveSpeed == 0 || (player.MoveSpeed > 0) == (inputDirection > 0);
                 newTargetSpeed = isFlipAround ? settings.movement.moveSpeed : settings.movement.brakeSpeed;
             }
             else if( isStopping ) {
@@ -1711,7 +1711,7 @@ namespace Brinonor.OilHunt2 {
 
         protected OilPipe SpawnPipe( bool destroy = true ) {
             if( destroy && DigPipe != null ) {
-                Destroy( DigPipe );
+                Destroy( DigPipe.gameObject );
             }
 
             var newPipe = Instantiate( settings.prefabs.pipe );

@@ -1,3 +1,5 @@
+using System;
+using System.Reflection;
 using Brinonor.OilHunt2;
 using UnityEngine;
 using Xunit;
@@ -23,6 +25,36 @@ namespace Tests {
             Assert.Contains( "text: Title: Well done!", World.Screen );
             Assert.True( World.Logged( "progression Start World1:1-1" ) );
             Assert.True( World.Logged( "progression Complete World1:1-1" ) );
+        }
+
+        [Fact]
+        public void AnalyticsNameTheLevelThatTheLoadHandlerGives() {
+            var level = UnityEngine.Object.Instantiate( OverworldSettings.Instance.worlds[ 0 ].levels[ 0 ] );
+            typeof( LevelData ).GetField( "levelId", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( level, "2-1" );
+            Func<LevelData> load = () => level;
+            GameManagerBase.OnLoadLevel += load;
+            try {
+                World.Start( StartMenu.GameScene );
+                Assert.True( World.RunUntil( () => World.Game.GameRunning, 10 ) );
+                World.Run( "menu GameManager Debug Lose" );
+            }
+            finally {
+                GameManagerBase.OnLoadLevel -= load;
+            }
+            Assert.True( World.Logged( "progression Start World:2-1" ) );
+            Assert.True( World.Logged( "progression Fail World:2-1" ) );
+        }
+
+        [Fact]
+        public void OnlyBodiesOnTheOilLayerAreCaught() {
+            World.Start( StartMenu.GameScene );
+            Assert.True( World.RunUntil( () => World.Game.GameRunning, 10 ) );
+            var rock = new GameObject( "Rock" );
+            rock.AddComponent<BoxCollider2D>();
+            rock.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            rock.transform.position = World.Game.Player.transform.position;
+            World.Run( "wait 2" );
+            Assert.True( rock.activeSelf );
         }
 
         [Fact]

@@ -47,6 +47,8 @@ namespace Tests {
             Assert.True( World.RunUntil( () => Shows( "Move under the oil" ), 300 ) );
             World.Run( "wait 10" );
             Assert.True( Time.timeScale < 1f );
+            // The lesson asks for some travel under the spray, as well as oil.
+            World.Run( "key LEFT 10", "key RIGHT 10" );
             World.CatchUntilDone();
             Assert.Equal( 1f, Time.timeScale );
             Assert.True( World.RunUntil( () => Shows( "Move on to another well" ), 300 ) );

@@ -30,6 +30,7 @@ namespace Brinonor.OilHunt2.Tutorial {
         private int dialogIndex;
 
         private bool alreadyDoneTutorial;
+        private Sequence tapSequence;
 
         public static bool IsRunning { get; protected set; }
 
@@ -140,6 +141,7 @@ namespace Brinonor.OilHunt2.Tutorial {
             while (!inGame && !cancel.IsCancellationRequested) {
                 yield return null;
             }
+            GameManagerBase.OnInitialize -= gameInitHandler;
             observer.OnNext(gameMgr);
             observer.OnCompleted();
         }
@@ -252,7 +254,7 @@ namespace Brinonor.OilHunt2.Tutorial {
                 tapGroup.alpha = 0;
                 tapGroup.DOFade(1, settings.tapNotifyFadeIn);
                 var scaleUp = new Vector3(settings.tapNotifyScaleUp, settings.tapNotifyScaleUp, settings.tapNotifyScaleUp);
-                DOTween.Sequence()
+                tapSequence = DOTween.Sequence()
                     .Append(tapContinue.DOScale(scaleUp, settings.tapNotifyScaleTime)
                         .SetEase(settings.tapNotifyEase)
                         .SetLoops(settings.tapNotifyLoops * 2, LoopType.Yoyo))
@@ -262,6 +264,7 @@ namespace Brinonor.OilHunt2.Tutorial {
                     .SetLoops(-1)
                     .Play();
             } else {
+                tapSequence.Kill();
                 tapGroup.DOFade(0, settings.tapNotifyFadeIn)
                     .OnComplete(() => {
                         tapGroup.gameObject.SetActive(false);
