@@ -424,10 +424,10 @@ namespace Brinonor.OilHunt2 {
 
 
             sounds.playlistMusic.StartPlaylist( sounds.musicPlaylist );
-            var wposData = OverworldSettings.Instance.GetWorldForLevelData( level );
-            if( wposData != null ) {
-                pipeHole = wposData.pipeHole;
-                sounds.playlistWorldSounds.StartPlaylist( wposData.worldSounds );
+            var worldData = OverworldSettings.Instance.GetWorldForLevelData( level );
+            if( worldData != null ) {
+                pipeHole = worldData.pipeHole;
+                sounds.playlistWorldSounds.StartPlaylist( worldData.worldSounds );
             }
 
             SetupLevel( levelController );
@@ -668,9 +668,9 @@ namespace Brinonor.OilHunt2 {
 
         string AnalyticsGetWorld() {
             string world = "World";
-            var wposData = OverworldSettings.Instance.GetWorldForLevelData( level );
-            if( wposData != null ) {
-                world = wposData.id;
+            var worldData = OverworldSettings.Instance.GetWorldForLevelData( level );
+            if( worldData != null ) {
+                world = worldData.id;
             }
 
             return world;
@@ -855,11 +855,11 @@ namespace Brinonor.OilHunt2 {
                 pipeT.position = pipePos;
             }
 
-            var strawTargetPos = worldRoot.position;
+            var pipeTargetPos = worldRoot.position;
             // The pipe tip lands pipeFloorHeight above its bottom, measured down from the world
             // root. For example, root y 0, height 5 and pipeFloorHeight 1 give a target y of -4.
-            strawTargetPos.y -= (pipe.Height - settings.caves.pipeFloorHeight);
-            strawTargetPos.x = player.PipeFollow.position.x;
+            pipeTargetPos.y -= (pipe.Height - settings.caves.pipeFloorHeight);
+            pipeTargetPos.x = player.PipeFollow.position.x;
 
             pipe.SetHoleSettings( worldRoot.position.y );
 
@@ -873,7 +873,7 @@ namespace Brinonor.OilHunt2 {
             float hitLevel;
             bool hitBonus;
             float oilAmount;
-            var didHit = oilCave.ExtractOil( strawTargetPos, pipeFudge,
+            var didHit = oilCave.ExtractOil( pipeTargetPos, pipeFudge,
                                             out hitLevel, out hitBonus, out oilAmount );
 
 
@@ -889,22 +889,22 @@ namespace Brinonor.OilHunt2 {
             float oilHighPoint = Mathf.Min( oilCave.View.OilLevelWorld, hitTop.point.y );
             pipe.OilCeiling = oilHighPoint;
             if( didHit ) {
-                pipe.OilFloor = strawTargetPos.y;
+                pipe.OilFloor = pipeTargetPos.y;
             }
 
             else {
                 // On a miss, a ray cast upward from 1 unit below the cave bounds finds the cave's
                 // bottom surface, which becomes the pipe's oil floor.
-                var hackFloorTop = raycastTop;
-                hackFloorTop.y = oilCave.View.Bounds.min.y - 1f;
+                var floorRayStart = raycastTop;
+                floorRayStart.y = oilCave.View.Bounds.min.y - 1f;
 
-                var hitFloor = Physics2D.Raycast( hackFloorTop, Vector2.up,
+                var hitFloor = Physics2D.Raycast( floorRayStart, Vector2.up,
                                                Mathf.Infinity, oilCaveMask );
 
                 pipe.OilFloor = hitFloor.point.y;
             }
 
-            var fallTween = pipeT.DOMoveY( strawTargetPos.y, settings.caves.pipeFallTime )
+            var fallTween = pipeT.DOMoveY( pipeTargetPos.y, settings.caves.pipeFallTime )
                                .OnUpdate( pipe.HoleUpdate )
                                .SetEase( settings.caves.pipeInsertCurve );
 
@@ -1054,7 +1054,7 @@ namespace Brinonor.OilHunt2 {
 
             // The UI timer is clamped at 0, while the counter itself may go slightly negative to
             // end the loop.
-            while( (catchTimerCounter) >= 0 && !cancel.IsCancellationRequested ) {
+            while( catchTimerCounter >= 0 && !cancel.IsCancellationRequested ) {
                 catchTimer.Value = Mathf.Max( 0f, catchTimerCounter );
                 catchTimerCounter -= Time.deltaTime;
 
@@ -1240,8 +1240,7 @@ namespace Brinonor.OilHunt2 {
                 return;
             }
             particleCounter++;
-            float gotCount = digResult.particleOil;
-            float gotValue = gotCount * settings.oilCatch.oilEnergyMultiplier;
+            float gotValue = digResult.particleOil * settings.oilCatch.oilEnergyMultiplier;
 
             playerOilCollected.Value += digResult.particleOil;
             playerEnergy.Value += gotValue;
@@ -1450,8 +1449,8 @@ namespace Brinonor.OilHunt2 {
                 else {
                     // Input is ignored when the player cannot move, or when energy use is on and
                     // energy is gone.
-                    bool test = player.CanMove && (!moveUseEnergy || playerEnergy.Value > 0f);
-                    inputSpeed = GetInputSpeed( !test, out isStopping );
+                    bool canInput = player.CanMove && (!moveUseEnergy || playerEnergy.Value > 0f);
+                    inputSpeed = GetInputSpeed( !canInput, out isStopping );
                     inputMultiplier = inputVelocity * touchMultiplier;
                 }
 
@@ -1562,11 +1561,9 @@ namespace Brinonor.OilHunt2 {
 
             // The ratio scales linearly from energyBaselineRatio. For example, with a baseline of
             // 100 at 0.8, energy of 50 gives 0.4.
-            var ratioPart = (newEnergy / energyBaseline);
+            var ratioPart = newEnergy / energyBaseline;
 
-            float ratioTest = energyBaselineRatio * ratioPart;
-
-            energyRatio.Value = energyToGain + ratioTest;
+            energyRatio.Value = energyToGain + energyBaselineRatio * ratioPart;
 
         }
         protected void HandleKeyboardInput( Vector3 playerPos ) {
@@ -1646,7 +1643,7 @@ namespace Brinonor.OilHunt2 {
 
             var moveOutput = inputDirection * newTargetSpeed;
 
-            var velChange = (hasInput ? settings.movement.accelerateSpeed : -settings.movement.decelerateSpeed);
+            var velChange = hasInput ? settings.movement.accelerateSpeed : -settings.movement.decelerateSpeed;
             velChange *= Time.deltaTime;
 
             inputVelocity += velChange;
@@ -1703,9 +1700,7 @@ namespace Brinonor.OilHunt2 {
                 stopSpeed = -stopSpeed;
             }
 
-            float output = Mathf.Lerp( stopSpeed, exhaustSpeed, totalRatio );
-
-            return output;
+            return Mathf.Lerp( stopSpeed, exhaustSpeed, totalRatio );
         }
 
 
