@@ -7,7 +7,7 @@ namespace Brinonor.OilHunt2.Tutorial
 {
 	public class TutorialSettings : ScriptableObject
 	{
-		#region Singelton
+		#region Singleton
 
 		static TutorialSettings _instance;
 		public static TutorialSettings Instance {

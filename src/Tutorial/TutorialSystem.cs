@@ -49,7 +49,7 @@ namespace Brinonor.OilHunt2.Tutorial {
             App.AnalyticsEvent("Tutorial Step 4 (End)");
         }
 
-        IEnumerator TutorialSteps(global::UniRx.CancellationToken cancel) {
+        IEnumerator TutorialSteps(CancellationToken cancel) {
 
             IsRunning = true;
 
@@ -93,7 +93,7 @@ namespace Brinonor.OilHunt2.Tutorial {
             if (overworldCfg == null || overworldCfg.worlds.Length < 1 || overworldCfg.worlds[0].levels.Count < 1) {
                 return settings.tutorialLevel;
             }
-            return OverworldSettings.Instance.worlds[0].levels[0];
+            return overworldCfg.worlds[0].levels[0];
         }
 
         string GetDialog() {
@@ -489,8 +489,8 @@ namespace Brinonor.OilHunt2.Tutorial {
                 yield return new WaitForSeconds(settings.notifyTime);
             }
 
-            var text2 = TextSource.Instance.GetText(settings.text.pipeRelease);
-            uiNotify.ShowNotification(text2);
+            var textRelease = TextSource.Instance.GetText(settings.text.pipeRelease);
+            uiNotify.ShowNotification(textRelease);
 
             gameMgr.GameUI.CaveRun.IsReacting = true;
             gameMgr.GameUI.CaveRun.ButtonUpdate(true);
@@ -556,8 +556,7 @@ namespace Brinonor.OilHunt2.Tutorial {
                 playerOnCave = false;
             }
 
-            var caveLock = playerStopped && playerOnCave;
-            return caveLock;
+            return playerStopped && playerOnCave;
         }
 
         IEnumerator OilMovePhase(GameManagerBase gameMgr, bool doFreeze) {
